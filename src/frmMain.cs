@@ -98,6 +98,7 @@ namespace StatusDisplay
 
             this._smartCardEnabled = TM1.Configuration.Application.GetApplication().SettingMandatoryBool(CS.SmartCardFunctionalityEnabled);
 
+            this._debugRun = ArgsHelper.GetArgsValue(args, "debug");
             if (!this._debugRun)
             {
                 this._doAutosenseArgSpecified = ArgsHelper.GetArgsValue(args, "autosense");
@@ -1065,7 +1066,8 @@ namespace StatusDisplay
 
         private void Form_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            this.Shutdown();
+            if (!IsShuttingDown)
+                this.Shutdown();
         }
 
         /// <summary>
