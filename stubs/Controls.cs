@@ -16,6 +16,23 @@ namespace TM1.Screens.Shared
 {
     public delegate void ClickedDelegate();
 
+    internal static class UiThread
+    {
+        /// <summary>
+        /// Runs the action on the thread of the nearest control that has a window: a hidden
+        /// control has none yet (Mono's InvokeRequired is then false on any thread).
+        /// </summary>
+        public static void Run(Control control, Action action)
+        {
+            while (!control.IsHandleCreated && control.Parent != null)
+                control = control.Parent;
+            if (control.IsHandleCreated && control.InvokeRequired)
+                control.BeginInvoke(action);
+            else
+                action();
+        }
+    }
+
     public enum BatteryStatusKind
     {
         Unknown,
@@ -86,10 +103,7 @@ namespace TM1.Screens.Shared
 
         private void OnUiThread(Action action)
         {
-            if (InvokeRequired)
-                BeginInvoke(action);
-            else
-                action();
+            UiThread.Run(this, action);
         }
 
         public void SetKind(ComponentKind kind, bool showSignal)
@@ -194,13 +208,7 @@ namespace TM1.Screens.Shared
 
         public void SetBatteryStatusKind(BatteryStatusKind kind)
         {
-            if (InvokeRequired)
-            {
-                BeginInvoke((Action<BatteryStatusKind>)SetBatteryStatusKind, kind);
-                return;
-            }
-            _kind = kind;
-            Invalidate();
+            UiThread.Run(this, () => { _kind = kind; Invalidate(); });
         }
 
         protected override void OnPaint(PaintEventArgs e)

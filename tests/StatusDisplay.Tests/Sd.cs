@@ -91,8 +91,8 @@ namespace StatusDisplay.Tests
             foreach (var name in (overrides ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 File.WriteAllText(Path.Combine(Overrides, name), "");
             foreach (var queue in new[] { "TM1ToSD", "SDToTM1", "SMARTCARDQUEUEOPERATIONS" })
-                if (Directory.Exists(Path.Combine(Temp, queue)))
-                    Directory.Delete(Path.Combine(Temp, queue), true);
+                foreach (var file in Directory.Exists(Path.Combine(Temp, queue)) ? Directory.GetFiles(Path.Combine(Temp, queue)) : new string[0])
+                    File.Delete(file);
             Log.Clear();
             var shown = new ManualResetEvent(false);
             _ui = new Thread(() =>
