@@ -542,6 +542,7 @@ namespace TM1.Connection
             var closeAllSockets = CloseAllSocketsDelegate;
             if (closeAllSockets != null)
                 closeAllSockets(false);
+            _wake.WaitOne(config.PingIntervalSec * 1000); // the modem rests before the next dial
         }
 
         private void UpdateSignal()
