@@ -61,6 +61,10 @@ namespace StatusDisplay
             // Set before anything else, so handlers reached during construction can use Instance.
             Instance = this;
             this.InitializeComponent();
+            // Mono gives a hidden control no window, and then reports no InvokeRequired on any
+            // thread; the LED mirror, in the hidden external-display panel, gets its window here so
+            // that the smart-card reader's calls are marshalled to the UI thread.
+            var ledMirrorWindow = this._uiLedSetMirror.Handle;
             this._externalDisplay = new StatusDisplayExternalDisplay(new[] {lblExtDisplay1, lblExtDisplay2, lblExtDisplay3});
 
             // Subscribing this early means TM1 messages may arrive before the constructor finishes
