@@ -71,6 +71,11 @@ namespace TM1.AVL
 
         protected abstract List<string> Load();
 
+        protected static bool TryNumber(string text, out double value)
+        {
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        }
+
         public string ReadSentence()
         {
             lock (this)
@@ -125,8 +130,7 @@ namespace TM1.AVL
                 var fields = line.Split(',');
                 double latitude, longitude;
                 int satellites;
-                if (fields.Length == 3 && double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out latitude)
-                    && double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out longitude) && int.TryParse(fields[2], out satellites))
+                if (fields.Length == 3 && TryNumber(fields[0], out latitude) && TryNumber(fields[1], out longitude) && int.TryParse(fields[2], out satellites))
                     sentences.Add(Nmea.Gga(latitude, longitude, satellites));
                 else
                     Log.Warn("Skipping spoof row: " + line);
@@ -180,8 +184,7 @@ namespace TM1.AVL
             {
                 var fields = point.Split(',');
                 double longitude, latitude;
-                if (fields.Length >= 2 && double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out longitude)
-                    && double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out latitude))
+                if (fields.Length >= 2 && TryNumber(fields[0], out longitude) && TryNumber(fields[1], out latitude))
                     sentences.Add(Nmea.Gga(latitude, longitude, GoodFixSatellites));
                 else
                     _log.Warn("Skipping KML point: " + point);
