@@ -71,7 +71,7 @@ namespace StatusDisplay.Tests
                 Assert.True(Wait.For(() => sd.Stored("ConnectionStatus") == "Connected", 10000), sd.Log);
                 Assert.Equal("DEFAULT CONNECTION", sd.Stored("AutoSenseRas"));
                 Assert.Equal("894412345", sd.Stored("SIMID"));
-                Assert.Contains("Session counter ConnectedToServerTime live:True", sd.Log);
+                Assert.True(Wait.For(() => sd.Log.Contains("Session counter ConnectedToServerTime live:True")));
                 Assert.True(Wait.For(() => server.Requests.Count >= 2));
                 lock (server.Requests)
                     Assert.Equal(new[] { "HEAD /", "GET /alt" }, server.Requests.Take(2).ToArray());

@@ -27,8 +27,7 @@ namespace StatusDisplay.Tests
                     Signal(tm1, "STOP");
                     sd.Start();
                     Assert.True(Wait.For(() => sd.Log.Contains("TM1 was not responsive for (ms): 1000"), 75000), sd.Log);
-                    Assert.True(Wait.For(() => sd.Log.Contains("Processes:"), 35000));
-                    Assert.Contains("Threads:", sd.Log);
+                    Assert.True(Wait.For(() => sd.Log.Contains("Processes:") && sd.Log.Contains("Threads:"), 35000));
 
                     Signal(tm1, "KILL");
                     tm1.WaitForExit();
