@@ -10,12 +10,11 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using Logging;
+using TM1.Interfaces;
 using Utilities;
 
 namespace TM1.AVL
 {
-    public delegate void GpsSignalDelegate(int signal);
-
     public interface INmeaReader
     {
         /// <summary>
@@ -29,7 +28,7 @@ namespace TM1.AVL
         void Reset();
     }
 
-    public static class Nmea
+    internal static class Nmea
     {
         public static string Checksum(string body)
         {
@@ -260,7 +259,7 @@ namespace TM1.AVL
         private volatile bool _stop;
         private DateTime _lastSentence = DateTime.UtcNow;
 
-        public event GpsSignalDelegate OnSignalChanged;
+        public event SignalChangeDelegate OnSignalChanged;
 
         private int _signal = -1; // none yet, so the first signal is reported
 

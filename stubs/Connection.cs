@@ -134,12 +134,12 @@ namespace TimeSync.OpenNetCF.Net
     {
         private static readonly Logger Log = LogManager.GetLogger("NtpService");
 
-        public static string State { get; private set; }
+        private static string _state;
 
         private static void SetState(string state)
         {
-            State = state;
-            Log.Info("Time sync " + state);
+            _state = state;
+            Log.Info("Time sync " + _state);
         }
 
         public static void Suspending() { SetState("suspended"); }
@@ -155,7 +155,7 @@ namespace ConnectionSettings
     /// </summary>
     public class ConnectionsList
     {
-        public const string RasBookKey = @"Comm\RasBook";
+        private const string RasBookKey = @"Comm\RasBook";
         private readonly List<XElement> _entries;
 
         private ConnectionsList(string path)
@@ -268,7 +268,7 @@ namespace TM1.Connection
         public bool No3G { get; set; }
         public bool DoAutoSense { get; set; }
         public string AutosenseHint { get; set; }
-        public RetriesPolicy ATRetries { get; private set; }
+        internal RetriesPolicy ATRetries { get; private set; }
 
         public void SetRetriesPolicy(RetriesPolicy policy)
         {
@@ -328,7 +328,7 @@ namespace TM1.Connection
     /// </summary>
     public class ConnectionManager : ISignalStrengthProvider
     {
-        public const string ModemKey = @"Hardware\Modem";
+        private const string ModemKey = @"Hardware\Modem";
         public static readonly ConnectionManager Instance = new ConnectionManager();
         private static readonly Logger Log = LogManager.GetLogger("ConnectionManager");
         private readonly object _lock = new object();

@@ -46,7 +46,7 @@ namespace Hardware
 {
     public static class Sniffer
     {
-        public const string DeviceKey = @"Hardware\Device";
+        private const string DeviceKey = @"Hardware\Device";
 
         /// <summary>
         /// Reads CpuBoard, PowerControl and Modem as enum names; a missing one is the first kind.

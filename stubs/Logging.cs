@@ -19,9 +19,7 @@ namespace Logging
         }
 
         public void Debug(object message) { _log.Debug(message); }
-        public void Debug(object message, Exception e) { _log.Debug(message, e); }
         public void Info(object message) { _log.Info(message); }
-        public void Info(object message, Exception e) { _log.Info(message, e); }
         public void Warn(object message) { _log.Warn(message); }
         public void Warn(object message, Exception e) { _log.Warn(message, e); }
         public void Error(object message) { _log.Error(message); }

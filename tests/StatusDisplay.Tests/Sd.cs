@@ -67,6 +67,7 @@ namespace StatusDisplay.Tests
         public static readonly MemoryAppender Log = new MemoryAppender();
         public static readonly string Temp = Path.GetTempPath();
         private static readonly string Overrides = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Overrides");
+        private const string DeviceKey = @"Hardware\Device";
         private readonly Hashtable _savedSettings;
         private readonly Thread _ui;
 
@@ -84,7 +85,7 @@ namespace StatusDisplay.Tests
             _savedSettings = (Hashtable)table.Clone();
             foreach (var p in (settings ?? new object()).GetType().GetProperties())
                 table[p.Name] = p.GetValue(settings).ToString();
-            using (var key = Registry.LocalMachine.CreateSubKey(Hardware.Sniffer.DeviceKey))
+            using (var key = Registry.LocalMachine.CreateSubKey(DeviceKey))
                 foreach (var value in (device ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                     key.SetValue(value.Split('=')[0], value.Split('=')[1]);
             Directory.CreateDirectory(Overrides);
@@ -156,7 +157,7 @@ namespace StatusDisplay.Tests
             table.Clear();
             foreach (DictionaryEntry entry in _savedSettings)
                 table[entry.Key] = entry.Value;
-            Registry.LocalMachine.DeleteSubKeyTree(Hardware.Sniffer.DeviceKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(DeviceKey, false);
             Directory.Delete(Overrides, true);
         }
     }
