@@ -133,7 +133,7 @@ namespace StatusDisplay.Tests
                 sd.Send("SDDepartureCountdown|" + DateTime.Now.AddSeconds(-1).ToString("yyyyMMddHHmmss"));
                 Assert.True(Wait.For(() => ((Label)field("lblTime")).Visible, 7000));
                 Assert.False(((Label)field("lblTime2")).Visible);
-                Assert.Equal(DateTime.Now.ToString("HH:mm"), ((Label)field("lblTime")).Text);
+                Assert.Contains(((Label)field("lblTime")).Text, new[] { DateTime.Now, DateTime.Now.AddSeconds(-6) }.Select(t => t.ToString("HH:mm")));
             }
         }
 

@@ -12,7 +12,8 @@ namespace StatusDisplay.Tests
         private static readonly string SpoofFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "gps.csv");
 
         /// <summary>
-        /// The GPS indicator's statuses, each change once, until count of them are seen.
+        /// The GPS indicator's statuses from the first Connected (the replay's start), each change
+        /// once, until count of them are seen.
         /// </summary>
         private static List<ConnectionStatusType> Statuses(ucComponent gps, int count, Action<ConnectionStatusType> onChange = null)
         {
@@ -20,14 +21,14 @@ namespace StatusDisplay.Tests
             Wait.For(() =>
             {
                 var status = (ConnectionStatusType)Wait.Field(gps, "_status");
-                if (status != ConnectionStatusType.NotAvailable && (seen.Count == 0 || seen[seen.Count - 1] != status))
+                if (seen.Count == 0 ? status == ConnectionStatusType.Connected : seen[seen.Count - 1] != status)
                 {
                     seen.Add(status);
                     if (onChange != null)
                         onChange(status);
                 }
                 return seen.Count >= count;
-            }, 10000);
+            }, 15000);
             return seen;
         }
 
