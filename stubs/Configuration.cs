@@ -105,7 +105,11 @@ namespace TM1.Configuration
 
         public static string ExeName
         {
-            get { return _exeName ?? (System.Reflection.Assembly.GetEntryAssembly() == null ? "" : System.Reflection.Assembly.GetEntryAssembly().GetName().Name); }
+            get
+            {
+                var entry = System.Reflection.Assembly.GetEntryAssembly();
+                return _exeName ?? (entry == null ? "" : entry.GetName().Name);
+            }
             set { _exeName = value; }
         }
 

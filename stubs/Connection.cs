@@ -302,8 +302,9 @@ namespace TM1.Connection
         /// </summary>
         public bool Validate()
         {
-            var valid = PingProvider != null && PingIntervalSec > 0 && MaxPingFails > 0 && GSM != null
-                        && GSM.DialNames() != null && GSM.DialNames().Count > 0 && GSM.DialNames().All(n => !string.IsNullOrEmpty(n));
+            var names = GSM == null ? null : GSM.DialNames();
+            var valid = PingProvider != null && PingIntervalSec > 0 && MaxPingFails > 0
+                        && names != null && names.Count > 0 && names.All(n => !string.IsNullOrEmpty(n));
             if (!valid)
                 Log.Warn("Connection config is not valid");
             return valid;
