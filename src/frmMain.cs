@@ -949,10 +949,10 @@ namespace StatusDisplay
         {
             int retries = 0;
             string luckySimId = null;
-            // Loops until a non-empty SIM ID is stored. A ModemException waits 30 s and retries,
-            // up to 12 failures in all. A shutdown request or shutdown flag ends the loop without
-            // storing anything.
-            while (String.IsNullOrEmpty(luckySimId))
+            // Loops until a SIM ID is stored, an empty one when there is no modem. A ModemException
+            // waits 30 s and retries, up to 12 failures in all. A shutdown request or shutdown
+            // flag ends the loop without storing anything.
+            while (luckySimId == null)
             {
                 string resultingSimId = null;
                 try

@@ -1,7 +1,8 @@
 // Stand-in for the maker's connection libraries (TM1.Connection, ConnectionSettings, TimeSync,
 // CodeScales.Http): the modem's dialer is a thread that "dials" a connection name and keeps the
 // link up while real HTTP pings to the configured servers succeed. The modem's signal and SIM
-// are registry values under HKLM\Hardware\Modem; RAS entries go under HKLM\Comm\RasBook.
+// are registry values under HKLM\Hardware\Modem (no key: no modem); RAS entries go under
+// HKLM\Comm\RasBook.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -432,10 +433,15 @@ namespace TM1.Connection
         {
             if (_stop)
                 throw new ShutdownRequestedException();
-            var simId = ModemValue("SimId") as string;
-            if (string.IsNullOrEmpty(simId))
-                throw new ModemException("No SIM");
-            return simId;
+            using (var key = Registry.LocalMachine.OpenSubKey(ModemKey))
+            {
+                if (key == null)
+                    return string.Empty; // no modem
+                var simId = key.GetValue("SimId") as string;
+                if (string.IsNullOrEmpty(simId))
+                    throw new ModemException("No SIM");
+                return simId;
+            }
         }
 
         public int SignalStrength()

@@ -84,6 +84,21 @@ namespace StatusDisplay.Tests
         }
 
         [Fact]
+        public void WithoutAModemSdInitStoresAnEmptySimIdOnceAndDials()
+        {
+            using (var sd = new SdProcess(new { TimeServerUrl = "http://localhost:9/" }))
+            {
+                sd.Start();
+                Assert.True(Wait.For(() => sd.Log.Contains("Starting SD ("), 20000));
+                sd.Send("SDInit");
+
+                Assert.True(Wait.For(() => sd.Log.Contains("Dialling DEFAULT CONNECTION"), 10000));
+                Assert.Equal("", sd.Stored("SIMID"));
+                Assert.Equal(1, Count(sd.Log, "Setting SimId"));
+            }
+        }
+
+        [Fact]
         public void OnAPxa270TheLinkDropsOnFailedPingsOrAHintAndIsDialledAgain()
         {
             var server = new PingServer();
