@@ -15,9 +15,10 @@ namespace StatusDisplay
 
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             this.uiLight1 = new System.Windows.Forms.Panel();
-            this.timerLed1 = new System.Windows.Forms.Timer();
-            this.timerLed2 = new System.Windows.Forms.Timer();
+            this.timerLed1 = new System.Windows.Forms.Timer(this.components);
+            this.timerLed2 = new System.Windows.Forms.Timer(this.components);
             this.uiLight2 = new System.Windows.Forms.Panel();
             this.SuspendLayout();
             // 

@@ -492,7 +492,8 @@ namespace StatusDisplay
                     this.BeginInvoke((Action<string>)this._externalDisplay.DecodeCommand, data);
                     break;
                 case MessageKind.SDResetSpoof:
-                    this._gpsSignalStrengthProvider.ResetSpoof();
+                    if (this._gpsSignalStrengthProvider != null)
+                        this._gpsSignalStrengthProvider.ResetSpoof();
                     break;
                 case MessageKind.SDDepartureCountdown :
                     // The time is parsed exactly as yyyyMMddHHmmss with the invariant culture; any
@@ -509,7 +510,8 @@ namespace StatusDisplay
                         ConnectionManager.Instance.Suspend(30);
                     }
                     NtpService.Suspending();
-                    this._gpsSignalStrengthProvider.Suspend();
+                    if (this._gpsSignalStrengthProvider != null)
+                        this._gpsSignalStrengthProvider.Suspend();
                     LogManager.Suspend();
                     InterAppCommsHelper.FromSdWriter.SendSuspendPreparationsComplete();
                     break;
@@ -519,7 +521,8 @@ namespace StatusDisplay
                         break;
                     }
                     NtpService.Resumed();
-                    this._gpsSignalStrengthProvider.Resume();
+                    if (this._gpsSignalStrengthProvider != null)
+                        this._gpsSignalStrengthProvider.Resume();
                     if (TM1.Configuration.Application.GetApplication().SettingMandatoryBool(CS.HangupOnSuspend))
                     {
                         // With WaitForModemPortOnResume set, the connection is not resumed here.
@@ -842,19 +845,20 @@ namespace StatusDisplay
             //we use artificial settings
             try
             {
-                var modem = Registry.LocalMachine.OpenSubKey(@"ExtModems\HayesCompat");
-
-                if (modem == null)
+                using (var modem = Registry.LocalMachine.OpenSubKey(@"ExtModems\HayesCompat"))
                 {
-                    Log.Warn("Modem registry entry is missing");
-                    return;
-                }
+                    if (modem == null)
+                    {
+                        Log.Warn("Modem registry entry is missing");
+                        return;
+                    }
 
-                // A port that differs from the main modem port is only logged; nothing is
-                // rewritten.
-                if ((string)modem.GetValue("Port") != DefaultPorts.ModemMain())
-                {
-                    Log.Warn("Modem registry entry is corrupt");
+                    // A port that differs from the main modem port is only logged; nothing is
+                    // rewritten.
+                    if ((string)modem.GetValue("Port") != DefaultPorts.ModemMain())
+                    {
+                        Log.Warn("Modem registry entry is corrupt");
+                    }
                 }
             }
             catch (Exception e)

@@ -11,12 +11,21 @@ namespace StatusDisplay
                 components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing)
+            {
+                foreach (var bitmap in new[] { _noentry, _12, _3, _6, _9 })
+                {
+                    if (bitmap != null)
+                        bitmap.Dispose();
+                }
+            }
         }
 
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             this.lblTime = new System.Windows.Forms.Label();
-            this.timer1 = new System.Windows.Forms.Timer();
+            this.timer1 = new System.Windows.Forms.Timer(this.components);
             this.lblDate = new System.Windows.Forms.Label();
             this.pictureBox1 = new ControlsBase.TransparentPictureBox();
             this.lblTime2 = new System.Windows.Forms.Label();
