@@ -577,7 +577,7 @@ namespace StatusDisplay
             // Data is "percent,isUsb". USB power wins over any level. A level of 0 shows Empty, 1
             // to 4 map one to one, and 5 or more shows Level_5. byte.Parse throws outside 0..255.
             var parts = data.Split(',');
-            var batteryPercentage = (Byte) byte.Parse(parts[0]);
+            var batteryPercentage = byte.Parse(parts[0]);
             var isUSBPower = bool.Parse(parts[1]);
 
             var batteryStatusKind = BatteryStatusKind.Unknown;
@@ -604,12 +604,12 @@ namespace StatusDisplay
             ConnectionStatusType status = ConnectionStatusType.NotConnected; //default to printer offline
             // A printer that is not connected shows NotConnected. Connected with paper out reuses
             // the Connecting look, and connected otherwise shows Connected.
-            if ((byte)(printerStatus & PrinterStatusTypes.PrinterConnected) == (byte)PrinterStatusTypes.PrinterConnected)
+            if ((printerStatus & PrinterStatusTypes.PrinterConnected) == PrinterStatusTypes.PrinterConnected)
             {
                 //the printer connected
                 status = ConnectionStatusType.Connected;
 
-                if ((byte)(printerStatus & PrinterStatusTypes.PaperOut) == (byte)PrinterStatusTypes.PaperOut)
+                if ((printerStatus & PrinterStatusTypes.PaperOut) == PrinterStatusTypes.PaperOut)
                 {
                     //paper out - show it
                     status = ConnectionStatusType.Connecting;  
