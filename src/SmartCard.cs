@@ -132,7 +132,7 @@ namespace StatusDisplay
                                 // The status field is optional; without it the last stored status
                                 // is kept and only the indicator changes.
                                 if (msgParts.Length > 1)
-                                    StoreSDStatus(msgParts[1]);
+                                    StoreSCStatus(msgParts[1]);
                                 IndicateSmartCardReaderStatus(true);
                             }
                             break;
@@ -140,7 +140,7 @@ namespace StatusDisplay
                             lock (_statusCheckLock)
                             {
                                 if (msgParts.Length > 1)
-                                    StoreSDStatus(msgParts[1]);
+                                    StoreSCStatus(msgParts[1]);
                                 IndicateSmartCardReaderStatus(false);
                             }
                             break;
@@ -155,7 +155,7 @@ namespace StatusDisplay
             }
         }
 
-        private void StoreSDStatus(string serializedStatus)
+        private void StoreSCStatus(string serializedStatus)
         {
             try
             {

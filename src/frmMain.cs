@@ -361,10 +361,10 @@ namespace StatusDisplay
             var alternativePingUrl = TM1.Configuration.Application.GetApplication().Setting(CS.Url_AlternativePing);
             if (!string.IsNullOrEmpty(alternativePingUrl))
             {
-                var urilPingProvider = new SimplePingProvider(alternativePingUrl, TM1.Configuration.Application.GetApplication().SettingMandatoryInt(CS.PingTimeoutMs), true);
+                var urlPingProvider = new SimplePingProvider(alternativePingUrl, TM1.Configuration.Application.GetApplication().SettingMandatoryInt(CS.PingTimeoutMs), true);
                 // With an alternative ping URL configured, pings rotate between the time-sync
                 // provider and that URL.
-                pingProvider = new RoundrobinPingProvider(new[] { pingProvider, urilPingProvider });
+                pingProvider = new RoundrobinPingProvider(new[] { pingProvider, urlPingProvider });
             }
 
             GSMConfig.RetriesPolicy retriesPolicy = GSMConfig.RetriesPolicy.Never;
@@ -498,8 +498,8 @@ namespace StatusDisplay
                 case MessageKind.SDDepartureCountdown :
                     // The time is parsed exactly as yyyyMMddHHmmss with the invariant culture; any
                     // other shape throws.
-                    var depatureTime = DateTime.ParseExact(data, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
-                    this.BeginInvoke((Action<DateTime>)this.StartDepartureCountdown, depatureTime);
+                    var departureTime = DateTime.ParseExact(data, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                    this.BeginInvoke((Action<DateTime>)this.StartDepartureCountdown, departureTime);
                     break;
                 case MessageKind.SDPreSuspend:
                     if (TM1.Configuration.Application.GetApplication().SettingMandatoryBool(CS.HangupOnSuspend))
@@ -567,9 +567,9 @@ namespace StatusDisplay
             }
         }
 
-        private void StartDepartureCountdown(DateTime depatureTime)
+        private void StartDepartureCountdown(DateTime departureTime)
         {
-            this.ucDateTime.StartDepartureCountdown(depatureTime);
+            this.ucDateTime.StartDepartureCountdown(departureTime);
         }
 
         private void UpdatePowerStatus(string data)

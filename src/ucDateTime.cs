@@ -115,10 +115,10 @@ namespace StatusDisplay
         /// Replaces any running countdown; the display changes only at the next tick, and a time
         /// already past ends it there.
         /// </summary>
-        public void StartDepartureCountdown(DateTime depatureTime)
+        public void StartDepartureCountdown(DateTime departureTime)
         {
-            _departureTime = depatureTime;
-            lblDeparture.Text = depatureTime.ToString("HH:mm");
+            _departureTime = departureTime;
+            lblDeparture.Text = departureTime.ToString("HH:mm");
         }
 
         private void SetColor(Color cl)
